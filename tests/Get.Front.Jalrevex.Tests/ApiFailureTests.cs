@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Get.Front.Jalrevex.Properties;
+using Resto.Front.Api.Data.View;
+using Resto.Front.Api.Host;
+using Xunit;
+
+namespace Get.Front.Jalrevex.Tests
+{
+    // Job 10: the plug-in reads its settings once, at its first request, so each case is a run of its own
+    // (an application domain of its own) that starts with the settings of the case.
+    public class ApiFailureTests
+    {
+        [Theory]
+        [InlineData("wrong token", "error: Ошибка при отправке запроса. Проверьте интернет соединение и  правильность введенных данных в конфигурационном файле плагина!",
+            "sent: 0 500 Не удалось получить успешный ответ от сервера Jalrevex!\nStatus code:Unauthorized")]
+        [InlineData("unreachable", "error: Ошибка при отправке запроса. Проверьте интернет соединение!",
+            "sent: 0 500 ")]
+        [InlineData("malformed", "error: Ошибка при отправке запроса. Проверьте правильность формата адреса сервера в конфигурационном файле плагина!", null)]
+        public void EachFailureReachesTheCashier(string failure, string checkInMessage, string sendMessage)
+        {
+            var baseUrl = failure switch
+            {
+                "wrong token" => Front.BaseUrl,
+                "unreachable" => Front.FreeBaseUrl(),
+                _ => "demo2.jalrevex.ru iikoapi"
+            };
+            var domain = AppDomain.CreateDomain(failure, null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var run = (FreshRun)domain.CreateInstanceAndUnwrap(typeof(FreshRun).Assembly.FullName, typeof(FreshRun).FullName);
+                var messages = run.CheckInAndSend(baseUrl, failure == "wrong token" ? "other-token" : Front.Token);
+
+                Assert.Equal(checkInMessage, messages[0]);
+                if (sendMessage != null)
+                    Assert.StartsWith(sendMessage, messages.Last());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+    }
+
+    /// <summary>A run of the plug-in's handlers in a fresh application domain, with the host's stand-in.</summary>
+    public class FreshRun : MarshalByRefObject
+    {
+        public List<string> CheckInAndSend(string baseUrl, string hotelToken)
+        {
+            var host = new FrontHost("Ресторан");
+            Settings.Default.BaseUrl = baseUrl;
+            Settings.Default.HotelToken = hotelToken;
+            var order = host.CreateOrder();
+            order.Items.Add(new ProductItem { Product = new Product { Name = "Кофе" }, Price = 150, ResultSum = 150 });
+            using (new ButtonsHandler())
+            {
+                host.ViewManager.Answers.Enqueue(0);
+                host.ViewManager.Answers.Enqueue(0);
+                host.ViewManager.Answers.Enqueue(new StringInputDialogResult("A101"));
+                host.PressOrderEditScreenButton("Jalrevex", order);
+            }
+            try
+            {
+                var response = ApiClient.ApiClient.Instance.SendClosedOrderAsync(order, "A-1").Result;
+                return host.Messages.Append($"sent: {response.Success} {response.ErrorCode} {response.ErrorText}").ToList();
+            }
+            catch (UriFormatException)
+            {
+            }
+            return host.Messages.ToList();
+        }
+    }
+}
