@@ -23,6 +23,7 @@ using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api.Host
 {
+    /// <summary>The host, which is also its own terminal (of the terminal group it is given) and default credentials.</summary>
     public class FrontHost : IOperationService, INotificationService, ILog, ITerminal, ITerminalsGroup, ICredentials
     {
         private readonly List<string> messages = new List<string>();

@@ -48,7 +48,7 @@ namespace Get.Front.Jalrevex.Tests
             var negative = Front.Order(Front.Petrova, Front.Product("Суп", 300));
             var overBalance = Front.Order(Front.Petrov, Front.Product("Суп", 300, 4));
 
-            PressJalrevex(covered, -1);
+            PressJalrevex(covered, -1); // the cashier is on the order edit screen
             Assert.Contains("возможно только на экране кассы", Refusal(covered));
             Host.GoToPaymentScreen(withoutGuest);
             Assert.Contains("добавьте гостя", Refusal(withoutGuest));
