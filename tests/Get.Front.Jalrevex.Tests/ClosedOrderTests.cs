@@ -68,6 +68,19 @@ namespace Get.Front.Jalrevex.Tests
         }
 
         [Fact]
+        public void AnOrderOfFreeItemsIsSentWithNoDiscount()
+        {
+            var order = Front.Order(Front.Ivanov, Front.Product("Вода", 0));
+            Host.GoToPaymentScreen(order);
+
+            Host.CloseOrder(order);
+            Front.WaitFor(() => Messages.Count > 0);
+
+            Assert.Equal($"notification: Заказ №{order.Number} был успешно отправлен на сервер Jalrevex", Messages.Single());
+            Assert.Equal("0 0 0", Json(ReceivedWith("Вода"), "Amount", "AmountWithoutDiscount", "Discount"));
+        }
+
+        [Fact]
         public void AnOrderTheServerRejectsShowsItsCodeAndText()
         {
             var order = Front.Order(Front.Guest("Сидоров Олег Ильич", "303", "CARD-3", "Z-9", "800"), Front.Product("Салат", 200));

@@ -95,7 +95,8 @@ namespace Get.Front.Jalrevex.ApiClient.Dtos
             Amount = Math.Round(order.ResultSum, 2, MidpointRounding.AwayFromZero);
             Price = Amount;
             Count = "1";
-            Discount = Math.Round(Math.Round(order.AppliedDiscounts.Sum(d => d.DiscountSum), 2) / Math.Round(EnumerableOrderRootItemsExtensions.GetOrderItemsSum(order.Items.Where(i => !i.Deleted)), 2) * 100, 2, MidpointRounding.AwayFromZero);
+            var itemsSum = Math.Round(EnumerableOrderRootItemsExtensions.GetOrderItemsSum(order.Items.Where(i => !i.Deleted)), 2);
+            Discount = itemsSum == 0 ? 0m : Math.Round(Math.Round(order.AppliedDiscounts.Sum(d => d.DiscountSum), 2) / itemsSum * 100, 2, MidpointRounding.AwayFromZero);
 
             if (order.ResultSum > order.FullSum)
             {
