@@ -89,6 +89,8 @@ namespace Get.Front.Jalrevex
             catch (Exception e)
             {
                 PluginLogger.Error(nameof(NotificationsHandler), "Got exception in OnOrderClosed", e);
+                PluginContext.Operations.AddErrorMessage($"Заказ №{order.Number} не удалось отправить на сервер Jalrevex" + Environment.NewLine + e.Message,
+                    $"{nameof(JalrevexPlugin)}");
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Get.Front.Jalrevex.Properties;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Host;
@@ -14,10 +15,10 @@ namespace Get.Front.Jalrevex.Tests
     {
         [Theory]
         [InlineData("wrong token", "error: Ошибка при отправке запроса. Проверьте интернет соединение и  правильность введенных данных в конфигурационном файле плагина!",
-            "sent: 0 500 Не удалось получить успешный ответ от сервера Jalrevex!\nStatus code:Unauthorized")]
+            "Code:500 Message:Не удалось получить успешный ответ от сервера Jalrevex!\nStatus code:Unauthorized")]
         [InlineData("unreachable", "error: Ошибка при отправке запроса. Проверьте интернет соединение!",
-            "sent: 0 500 ")]
-        [InlineData("malformed", "error: Ошибка при отправке запроса. Проверьте правильность формата адреса сервера в конфигурационном файле плагина!", null)]
+            "Code:500 Message:")]
+        [InlineData("malformed", "error: Ошибка при отправке запроса. Проверьте правильность формата адреса сервера в конфигурационном файле плагина!", "Invalid URI")]
         public void EachFailureReachesTheCashier(string failure, string checkInMessage, string sendMessage)
         {
             var baseUrl = failure switch
@@ -33,8 +34,7 @@ namespace Get.Front.Jalrevex.Tests
                 var messages = run.CheckInAndSend(baseUrl, failure == "wrong token" ? "other-token" : Front.Token);
 
                 Assert.Equal(checkInMessage, messages[0]);
-                if (sendMessage != null)
-                    Assert.StartsWith(sendMessage, messages.Last());
+                Assert.StartsWith($"error: Заказ №1 не удалось отправить на сервер Jalrevex{Environment.NewLine}{sendMessage}", messages.Last());
             }
             finally
             {
@@ -49,6 +49,7 @@ namespace Get.Front.Jalrevex.Tests
         public List<string> CheckInAndSend(string baseUrl, string hotelToken)
         {
             var host = new FrontHost("Ресторан");
+            host.PaymentTypes.Add(new PaymentType { Name = "Jalrevex", PaymentSystemKey = "Jalrevex", IsActive = true });
             Settings.Default.BaseUrl = baseUrl;
             Settings.Default.HotelToken = hotelToken;
             var order = host.CreateOrder();
@@ -60,13 +61,14 @@ namespace Get.Front.Jalrevex.Tests
                 host.ViewManager.Answers.Enqueue(new StringInputDialogResult("A101"));
                 host.PressOrderEditScreenButton("Jalrevex", order);
             }
-            try
+            // The guest was checked in before the plug-in started with these settings.
+            host.AddOrderExternalData(JalrevexPlugin.JalrevexGuestExternalDataKey, "{\"OrderID\":\"A-1\",\"LimitKredita\":\"500\"}", true, order, null);
+            using (new NotificationsHandler())
             {
-                var response = ApiClient.ApiClient.Instance.SendClosedOrderAsync(order, "A-1").Result;
-                return host.Messages.Append($"sent: {response.Success} {response.ErrorCode} {response.ErrorText}").ToList();
-            }
-            catch (UriFormatException)
-            {
+                host.GoToPaymentScreen(order);
+                host.CloseOrder(order);
+                for (var wait = 0; wait < 500 && !host.Messages.Last().StartsWith("error: Заказ"); wait++)
+                    Thread.Sleep(20);
             }
             return host.Messages.ToList();
         }
