@@ -45,8 +45,8 @@ namespace Get.Front.Jalrevex
         private void OnBeforeDoCheque((IOrder Order, IReadOnlyCollection<IPaymentItem> Payments, IOperationService OperationService, IViewManager ViewManager) context)
         {
             var order = context.Order;
-            var sampsonPaymentItem = context.Payments.SingleOrDefault(p => p.Type.Equals(JalrevexPlugin.JalrevexPaymentType));
-            if (sampsonPaymentItem is not null)
+            var jalrevexPaymentItem = context.Payments.SingleOrDefault(p => p.Type.Equals(JalrevexPlugin.JalrevexPaymentType));
+            if (jalrevexPaymentItem is not null)
             {
                 context.OperationService.AddOrderExternalData(
                     "OrderPayedByJalrevexPaymentType",
