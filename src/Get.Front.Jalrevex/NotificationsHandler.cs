@@ -32,7 +32,7 @@ namespace Get.Front.Jalrevex
                 .Select(e => e.Entity)
                 .Where(o => !_closedOrdersIds.Contains(o.Id))
                 .Where(o => o.LastChangedTerminalId.Equals(PluginContext.Operations.GetHostTerminal().Id))
-                .Where(o => !string.IsNullOrEmpty(o.TryGetOrderExternalDataByKey("JalrevexGuestInfo")))
+                .Where(o => !string.IsNullOrEmpty(o.TryGetOrderExternalDataByKey(JalrevexPlugin.JalrevexGuestExternalDataKey)))
                 .Where(o => o.Payments.Any(p => p.Type.Equals(JalrevexPlugin.JalrevexPaymentType)))
                 .Where(o => o.Status == OrderStatus.Closed)
                 .Do(o => _closedOrdersIds.Add(o.Id))
@@ -49,7 +49,7 @@ namespace Get.Front.Jalrevex
             if (jalrevexPaymentItem is not null)
             {
                 context.OperationService.AddOrderExternalData(
-                    "OrderPayedByJalrevexPaymentType",
+                    JalrevexPlugin.OrderPayedByJalrevexPaymentTypeKey,
                     true.ToString(), 
                     true, 
                     order,
@@ -69,7 +69,7 @@ namespace Get.Front.Jalrevex
                     return;
 
                 _currentProcessedClosedOrderId = order.Id;
-                var person = JsonSerializer.Deserialize<PersonResponse>(order.TryGetOrderExternalDataByKey("JalrevexGuestInfo"));
+                var person = JsonSerializer.Deserialize<PersonResponse>(order.TryGetOrderExternalDataByKey(JalrevexPlugin.JalrevexGuestExternalDataKey));
                 var response = await ApiClient.ApiClient.Instance.SendClosedOrderAsync(order, person.OrderID);
                 if (response.Success == 1)
                 {
@@ -112,7 +112,7 @@ namespace Get.Front.Jalrevex
                     return;
                 }
 
-                var guestInfo = tuple.Order.TryGetOrderExternalDataByKey("JalrevexGuestInfo");
+                var guestInfo = tuple.Order.TryGetOrderExternalDataByKey(JalrevexPlugin.JalrevexGuestExternalDataKey);
                 if (string.IsNullOrEmpty(guestInfo))
                 {
                     PluginLogger.Info("OnNavigatingToPaymentScreen", $"Can't find external data in order {tuple.Order.Number}, he was skiped!");

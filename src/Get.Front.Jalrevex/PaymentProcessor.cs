@@ -19,7 +19,7 @@ namespace Get.Front.Jalrevex
         public void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
             var currentOrder = PluginContext.Operations.GetOrderById(orderId);
-            var guestInfo = currentOrder.TryGetOrderExternalDataByKey("JalrevexGuestInfo");
+            var guestInfo = currentOrder.TryGetOrderExternalDataByKey(JalrevexPlugin.JalrevexGuestExternalDataKey);
             if (JalrevexPlugin.CurrentScreen is not IOrderPayScreen)
                 throw new PaymentActionFailedException("Использование типа оплаты " + PaymentSystemKey + " возможно только на экране кассы, предоплаты не поддерживаются!");
 
