@@ -56,7 +56,7 @@ namespace Get.Front.Jalrevex
 
                 Subscribers.Add(new ButtonsHandler());
                 Subscribers.Add(new NotificationsHandler());
-                Subscribers.Add(PluginContext.Notifications.BillChequePrinting.Subscribe(ChequePrintHelpper.BillChequePrinted));
+                Subscribers.Add(PluginContext.Notifications.BillChequePrinting.Subscribe(ChequePrintHelper.BillChequePrinted));
                 PluginContext.Operations.AddNotificationMessage("Плагин успешно запущен!", nameof(JalrevexPlugin));
             }
             catch (LicenseRestrictionException)

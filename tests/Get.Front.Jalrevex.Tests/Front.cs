@@ -95,7 +95,7 @@ namespace Get.Front.Jalrevex.Tests
         protected FrontTest()
         {
             handlers = new CompositeDisposable(new ButtonsHandler(), new NotificationsHandler(),
-                PluginContext.Notifications.BillChequePrinting.Subscribe(ChequePrintHelpper.BillChequePrinted));
+                PluginContext.Notifications.BillChequePrinting.Subscribe(ChequePrintHelper.BillChequePrinted));
         }
 
         protected static FrontHost Host => Front.Host;

@@ -8,7 +8,7 @@ using System.Xml.Linq;
 namespace Get.Front.Jalrevex
 {
     // Помощник по чекам
-    public class ChequePrintHelpper
+    public class ChequePrintHelper
     {
         // Действие при печати чека
         public static BillCheque BillChequePrinted(Guid orderId)
