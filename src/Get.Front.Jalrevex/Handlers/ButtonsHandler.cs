@@ -125,8 +125,8 @@ namespace Get.Front.Jalrevex
                 case StringInputDialogResult stringInput:
                     cardId = stringInput.Result;
                     break;
-                case CardInputDialogResult cardInputInput:
-                    cardId = cardInputInput.Track2;
+                case CardInputDialogResult cardInput:
+                    cardId = cardInput.Track2;
                     break;
             }
             
@@ -178,14 +178,14 @@ namespace Get.Front.Jalrevex
                 default:
                     {
                         var names = personDataList.Select(p => p.ToString()).ToList();
-                        var chosenName = tuple.Item3.ShowChooserPopup("Выберите гостя", names);
-                        if (chosenName < 0)
+                        var chosenGuestIndex = tuple.Item3.ShowChooserPopup("Выберите гостя", names);
+                        if (chosenGuestIndex < 0)
                         {
                             return;
                         }
-                        ShowPopUpGuestBalance(tuple.Item1.Number, personDataList[chosenName]);
+                        ShowPopUpGuestBalance(tuple.Item1.Number, personDataList[chosenGuestIndex]);
                         tuple.Item2.AddOrderExternalData(JalrevexPlugin.JalrevexGuestExternalDataKey,
-                            JsonSerializer.Serialize(personDataList[chosenName]),
+                            JsonSerializer.Serialize(personDataList[chosenGuestIndex]),
                             useUnsafeUpdate: true, tuple.Item1, tuple.Item2.GetDefaultCredentials());
                         break;
                     }
