@@ -25,10 +25,10 @@ namespace Get.Front.Jalrevex
         public NotificationsHandler()
         {
             _closedOrdersIds = PluginContext.Operations.GetOrders(false, true).Where(i => i.Status == OrderStatus.Closed).Select(o => o.Id).ToList();
-            var subscribers = new CompositeDisposable();
-            subscribers.Add(PluginContext.Notifications.ScreenChanged.Subscribe(screen => JalrevexPlugin.CurrentScreen = screen));
-            subscribers.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(OnNavigatingToPaymentScreen));
-            subscribers.Add(PluginContext.Notifications.OrderChanged.Where(e => e.EventType == Resto.Front.Api.Data.Common.EntityEventType.Updated)
+            _subscribers = new CompositeDisposable();
+            _subscribers.Add(PluginContext.Notifications.ScreenChanged.Subscribe(screen => JalrevexPlugin.CurrentScreen = screen));
+            _subscribers.Add(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(OnNavigatingToPaymentScreen));
+            _subscribers.Add(PluginContext.Notifications.OrderChanged.Where(e => e.EventType == Resto.Front.Api.Data.Common.EntityEventType.Updated)
                 .Select(e => e.Entity)
                 .Where(o => !_closedOrdersIds.Contains(o.Id))
                 .Where(o => o.LastChangedTerminalId.Equals(PluginContext.Operations.GetHostTerminal().Id))
@@ -37,9 +37,7 @@ namespace Get.Front.Jalrevex
                 .Where(o => o.Status == OrderStatus.Closed)
                 .Do(o => _closedOrdersIds.Add(o.Id))
                 .Subscribe(OnOrderClosed));
-            subscribers.Add(PluginContext.Notifications.BeforeDoCheque.Subscribe(OnBeforeDoCheque));
-            
-            _subscribers = subscribers;
+            _subscribers.Add(PluginContext.Notifications.BeforeDoCheque.Subscribe(OnBeforeDoCheque));
         }
 
         private void OnBeforeDoCheque((IOrder Order, IReadOnlyCollection<IPaymentItem> Payments, IOperationService OperationService, IViewManager ViewManager) context)

@@ -31,7 +31,7 @@ namespace Get.Front.Jalrevex.ApiClient.Dtos
                 }
             }
 
-            return Math.Round(sum, 2, MidpointRounding.AwayFromZero); ;
+            return Math.Round(sum, 2, MidpointRounding.AwayFromZero);
         }
     }
 }
