@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Get.Front.Jalrevex.Tests
 {
-    // Job 10: the plug-in reads its settings once, at its first request, so each case is a run of its own
+    // API failures: the plug-in reads its settings once, at its first request, so each case is a run of its own
     // (an application domain of its own) that starts with the settings of the case.
     public class ApiFailureTests
     {

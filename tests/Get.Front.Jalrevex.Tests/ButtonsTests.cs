@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Get.Front.Jalrevex.Tests
 {
-    // Jobs 2, 3 and 4: the "Jalrevex" button on the order edit screen, with the guests of the Jalrevex stand-in server.
+    // The "Jalrevex" button on the order edit screen, with the guests of the Jalrevex stand-in server.
     public class ButtonsTests : FrontTest
     {
         private const int CheckIn = 0, ByRoom = 0, ByCard = 1, Cancel = -1;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Get.Front.Jalrevex.Tests
 {
-    // Jobs 8 and 9: the closed order reported to the Jalrevex stand-in server, and the guest printed on the bill.
+    // The closed order reported to the Jalrevex stand-in server, and the guest printed on the bill.
     public class ClosedOrderTests : FrontTest
     {
         private static JsonElement ReceivedWith(string firstItemName) =>

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Get.Front.Jalrevex.Tests
 {
-    // Jobs 5, 6 and 7: the Jalrevex payment on the way to the payment screen, its rules, and the mark before the cheque.
+    // The Jalrevex payment on the way to the payment screen, its rules, and the mark before the cheque.
     public class PaymentTests : FrontTest
     {
         [Fact]
